@@ -1,0 +1,12 @@
+using Demo.ServiceInterface;
+
+namespace Demo.ServiceImp
+{
+    public class Greeter : IGreeter
+    {
+        public string Greet(string name)
+        {
+            return "Hello, " + name + "!";
+        }
+    }
+}

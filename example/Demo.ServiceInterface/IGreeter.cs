@@ -1,0 +1,7 @@
+namespace Demo.ServiceInterface
+{
+    public interface IGreeter
+    {
+        string Greet(string name);
+    }
+}
