@@ -31,11 +31,10 @@ namespace VALRELIO.Services.AccessGate.ESB
                 //web.config中未配置功能模块路径，则默认当前dll所在目录
                 if (string.IsNullOrEmpty(serviceAppPath) || string.IsNullOrWhiteSpace(serviceAppPath))
                 {
-                    // CodeBase is a file URI, so stripping the "file:\" prefix after
-                    // GetDirectoryName yields a local folder path; the config value is used as-is
-                    // otherwise.
+                    // CodeBase is a file URI, so its local path gives the library's folder on
+                    // Windows and Linux alike; the config value is used as-is otherwise.
                     var directory = Assembly.GetExecutingAssembly().CodeBase; //获取当前执行目录
-                    return serviceAppPath = Path.GetDirectoryName(directory).Replace(@"file:\", "");
+                    return serviceAppPath = Path.GetDirectoryName(new Uri(directory).LocalPath);
                 }
                 //web.config配置了功能模块路径,但物理路径不存在
                 if (!Directory.Exists(serviceAppPath))

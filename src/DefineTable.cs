@@ -19,10 +19,10 @@ namespace VALRELIO.Services.AccessGate.ESB
                 var path = ConfigurationManager.AppSettings["AppStore_Inservice"];
                 if (ConfigConstString.IsWebApplication)
                 {
-                    // Needs a live HttpContext, so reading this outside a request in a web
-                    // application fails.
+                    // Resolved against the web root, which needs no live request, so this also
+                    // works on the update watcher's thread.
                     if (path != null)
-                        path = HttpContext.Current.Server.MapPath(path);
+                        path = Path.Combine(HttpRuntime.AppDomainAppPath, path.TrimStart('~', '/'));
                 }
                 else
                 {
@@ -46,7 +46,7 @@ namespace VALRELIO.Services.AccessGate.ESB
                 if (ConfigConstString.IsWebApplication)
                 {
                     if (path != null)
-                        path = HttpContext.Current.Server.MapPath(path);
+                        path = Path.Combine(HttpRuntime.AppDomainAppPath, path.TrimStart('~', '/'));
                 }
                 else
                 {
