@@ -102,6 +102,16 @@ namespace VALRELIO.Services.AccessGate.ESB
             }
             lock (ThisLock)
             {
+                try
+                {
+                    // A file still open for writing can't be opened alone; it is left for a later
+                    // Changed event rather than copied half-written.
+                    using (new FileStream(e.FullPath, FileMode.Open, FileAccess.Read, FileShare.None)) { }
+                }
+                catch (IOException)
+                {
+                    return;
+                }
                 IsChange = true;
                 Console.WriteLine("Dll有更新: " + e.FullPath + " " + e.ChangeType);
                 // The file is copied then deleted rather than moved, overwriting any existing

@@ -75,6 +75,25 @@ namespace VALRELIO.Services.AccessGate.ESB.Tests
         }
 
         [Fact]
+        public void UpdateStillBeingWrittenWaits()
+        {
+            Assert.NotEmpty(AssembliesProvider.Instance.CurrentAssemblies);
+            var bytes = File.ReadAllBytes(StoreFixture.Built);
+            var pending = Path.Combine(StoreFixture.Updata, "Demo.ServiceImp.dll");
+            using (var fs = new FileStream(pending, FileMode.Create))
+            {
+                fs.Write(bytes, 0, bytes.Length / 2);
+                fs.Flush();
+                Thread.Sleep(1000);
+                Assert.True(File.Exists(pending));
+                fs.Write(bytes, bytes.Length / 2, bytes.Length - bytes.Length / 2);
+            }
+            for (var i = 0; i < 50 && Directory.GetFiles(StoreFixture.Updata).Length > 0; i++)
+                Thread.Sleep(100);
+            Assert.Equal(bytes.Length, new FileInfo(Path.Combine(StoreFixture.Store, "Demo.ServiceImp.dll")).Length);
+        }
+
+        [Fact]
         public void InterfaceWithoutImplementationThrows()
         {
             var error = Assert.Throws<Exception>(() => ServiceFactory<IMissing>.CreateInstance());
