@@ -183,8 +183,8 @@ namespace VALRELIO.Services.AccessGate.ESB
                 }
             }
             var res = list.ToArray();
-            // Resetting here lets ServiceFactory stop clearing its cache once a reload has
-            // happened.
+            // Resetting here ends the pending state; each ServiceFactory<T> still clears its cache
+            // once, on seeing the new array.
             IsChange = false;
             return res;
         }

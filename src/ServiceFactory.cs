@@ -1,6 +1,7 @@
 using System;
 using System.Collections.Generic;
 using System.Linq;
+using System.Reflection;
 
 namespace VALRELIO.Services.AccessGate.ESB
 {
@@ -14,6 +15,10 @@ namespace VALRELIO.Services.AccessGate.ESB
         /// One cache per closed generic type T, keyed by the full implementation type name.
         /// </summary>
         static Dictionary<string, Object> dictionaryCache=new Dictionary<string,object>();
+        /// <summary>
+        /// The libraries the cache was filled from; each reload gives a new array.
+        /// </summary>
+        static Assembly[] cacheAssemblies;
         private static readonly Object ThisLock = new Object();
         /// <summary>  
         /// 由接口名称得到实现名称  
@@ -47,17 +52,19 @@ namespace VALRELIO.Services.AccessGate.ESB
                 instance=null;
                 //5.实例类型
                 var type = string.Format("{0}.{1}", serviceNameSpace, interfacename);
-                // Clears while the reload is still pending so instances from replaced libraries
+                // Clears while the reload is still pending, or once it gave this factory other
+                // libraries than its cache was filled from, so instances from replaced libraries
                 // are not reused.
-                if (AssembliesProvider.IsChange)
+                var assemblies = AssembliesProvider.Instance.CurrentAssemblies;
+                lock (ThisLock)
                 {
-                    lock (ThisLock)
+                    if (AssembliesProvider.IsChange || assemblies != cacheAssemblies)
                     {
                         dictionaryCache.Clear();
+                        cacheAssemblies = assemblies;
                     }
+                    dictionaryCache.TryGetValue(type, out instance);
                 }
-                // Read outside the lock, concurrently with writers under it.
-                dictionaryCache.TryGetValue(type, out instance);
                 if (instance != null)
                     return instance as T; 
                 

@@ -63,6 +63,7 @@ namespace VALRELIO.Services.AccessGate.ESB.Tests
         public void CopiedUpdateIsSwappedInWhileRunning()
         {
             var before = ServiceFactory<IGreeter>.CreateInstance();
+            ServiceFactory<IFarewell>.CreateInstance();
 
             File.Copy(StoreFixture.Built, Path.Combine(StoreFixture.Updata, "Demo.ServiceImp.dll"));
             for (var i = 0; i < 50 && Directory.GetFiles(StoreFixture.Updata).Length > 0; i++)
@@ -72,6 +73,8 @@ namespace VALRELIO.Services.AccessGate.ESB.Tests
             var after = ServiceFactory<IGreeter>.CreateInstance();
             Assert.NotSame(before.GetType().Assembly, after.GetType().Assembly);
             Assert.Contains(after.GetType().Assembly, AssembliesProvider.Instance.CurrentAssemblies);
+            // Each factory drops its cache, not only the first one called after the reload.
+            Assert.Contains(ServiceFactory<IFarewell>.CreateInstance().GetType().Assembly, AssembliesProvider.Instance.CurrentAssemblies);
         }
 
         [Fact]

@@ -1,0 +1,7 @@
+namespace Demo.ServiceInterface
+{
+    public interface IFarewell
+    {
+        string Say(string name);
+    }
+}
