@@ -136,11 +136,15 @@ namespace VALRELIO.Services.AccessGate.ESB
         {
             get
             {
-                // An empty array is treated like null and triggers a reload.
-                if (null != Assemblies && Assemblies.Length > 0)
+                // An empty array is treated like null and triggers a reload; the watcher's lock
+                // keeps it from clearing or swapping the array meanwhile.
+                lock (ThisLock)
+                {
+                    if (null != Assemblies && Assemblies.Length > 0)
+                        return Assemblies;
+                    Assemblies=GetAssemblies();
                     return Assemblies;
-                Assemblies=GetAssemblies();
-                return Assemblies;
+                }
             }
         }
 
