@@ -70,7 +70,7 @@ namespace VALRELIO.Services.AccessGate.ESB
                 
                 try
                 {
-                    var serviceAssembly = AssembliesProvider.Instance.CurrentAssemblies.FirstOrDefault(s => s.GetName().Name == serviceAssemblyName);
+                    var serviceAssembly = assemblies.FirstOrDefault(s => s.GetName().Name == serviceAssemblyName);
                     var loadType = serviceAssembly == null ? null : serviceAssembly.GetType(type);
                     if (loadType != null)
                     {
