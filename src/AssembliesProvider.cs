@@ -34,7 +34,7 @@ namespace VALRELIO.Services.AccessGate.ESB
                     // CodeBase is a file URI, so its local path gives the library's folder on
                     // Windows and Linux alike; the config value is used as-is otherwise.
                     var directory = Assembly.GetExecutingAssembly().CodeBase; //获取当前执行目录
-                    return serviceAppPath = Path.GetDirectoryName(new Uri(directory).LocalPath);
+                    return Path.GetDirectoryName(new Uri(directory).LocalPath);
                 }
                 //web.config配置了功能模块路径,但物理路径不存在
                 if (!Directory.Exists(serviceAppPath))

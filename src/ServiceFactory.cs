@@ -37,7 +37,6 @@ namespace VALRELIO.Services.AccessGate.ESB
         /// <returns></returns>
         public static T CreateInstance()
         {
-            var result = default(T);
             Object instance=null;
             var interfaceType = typeof(T);
             //1.命名空间
@@ -98,8 +97,7 @@ namespace VALRELIO.Services.AccessGate.ESB
                     }
                     else
                     {
-                        var exception = new Exception(string.Format("未找到该接口实现的程序集,Namespace:{0},Type:{1}",serviceAssemblyName,type));
-                        throw exception;
+                        throw new Exception(string.Format("未找到该接口实现的程序集,Namespace:{0},Type:{1}",serviceAssemblyName,type));
                     }
                    
                 }
@@ -115,8 +113,7 @@ namespace VALRELIO.Services.AccessGate.ESB
               
             }
             // Null result if the implementation does not implement T.
-            result = instance as T;
-            return result;
+            return instance as T;
         }
     }
 }
